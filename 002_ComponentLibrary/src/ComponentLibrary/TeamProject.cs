@@ -279,7 +279,7 @@ namespace ComponentLibrary
 
         public void DeleteEnvironment( string name )
         {
-            new GlobalLists( wis, project ).DeleteTeam( project.Name, name );
+            new GlobalLists( wis, project ).DeleteEnvironment( project.Name, name );
         }
 
         public void AddSetting( string name, string val )
