@@ -16,7 +16,7 @@ namespace ComponentLibrary.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://warehouse.example:8080/Warehouse/v1.0/warehousecontroller.asmx")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://tfshost.example:8080/Warehouse/v1.0/warehousecontroller.asmx")]
         public string ComponentLibrary_WarehouseService_ControllerService {
             get {
                 return ((string)(this["ComponentLibrary_WarehouseService_ControllerService"]));
