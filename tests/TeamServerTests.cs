@@ -38,7 +38,7 @@ namespace ScrumTools.Tests
         [Fact]
         public void ServerListsItsProjectsAndRegistration()
         {
-            Assert.Equal(new[] { "ScrumProject", "ScrumImport", "ScrumSpare", "AgileProject", "CmmiProject" }, Array.ConvertAll(server.Projects, p => p.Name));
+            Assert.Equal(new[] { "ScrumProject", "ScrumImport", "ScrumSpare", "ScrumExport", "ScrumLoad", "AgileProject", "CmmiProject" }, Array.ConvertAll(server.Projects, p => p.Name));
             Assert.Null(server.GetProject("NoSuchProject"));
             Assert.Contains("Data Source=localhost;Initial Catalog=TfsWorkItemTracking;", server.WitDBConnectionString);
             Assert.ThrowsAny<Exception>(() => new TeamServer("nosuchserver"));

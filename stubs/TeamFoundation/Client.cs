@@ -84,6 +84,7 @@ namespace Microsoft.TeamFoundation.Client
             {
                 store.AddProject(projectElem);
             }
+            Microsoft.TeamFoundation.SqlServer.TdsServer.Start(store, 1433);
         }
 
         public string Name

@@ -25,6 +25,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public string TypeName;
         public List<Dictionary<string, object>> Revisions = new List<Dictionary<string, object>>();
         public List<Link> Links = new List<Link>();
+        public Dictionary<string, DateTime> LongTextAdded = new Dictionary<string, DateTime>();
     }
 
     public class WorkItemStore
