@@ -189,6 +189,155 @@ namespace ScrumTools.Tests
             Assert.Equal(DateTime.Today, shifted.StartDate.Value.AddDays(5));
         }
 
+        private Exporter ExportFendetra(string project, out XmlDocument dom, out string success)
+        {
+            string message = null;
+            Exporter exporter = Exporter.Create(source.Server.GetProject(project));
+            exporter.OnSuccess += (text, errors) => message = message ?? text;
+            exporter.WriteToFile(file, new DateTime(2026, 2, 1));
+            dom = new XmlDocument();
+            exporter.WriteToDom(dom, new DateTime(2026, 2, 1));
+            success = message;
+            return exporter;
+        }
+
+        [Fact]
+        public void ExporterWritesScrumProjects()
+        {
+            XmlDocument dom;
+            string success;
+            Exporter exporter = ExportFendetra("ScrumExport", out dom, out success);
+
+            Assert.IsType<ScrumExporter>(exporter);
+            Assert.Equal("2026-02-01", dom.DocumentElement.GetAttribute("datestamp"));
+            Assert.Equal(new[] { "Sprint 1", "Sprint 2" }, Attributes(dom, "/fendetra/sprint", "name"));
+            Assert.Equal(new[] { "2026-01-05", "2026-01-16" }, new[] { Attributes(dom, "/fendetra/sprint", "start")[0], Attributes(dom, "/fendetra/sprint", "end")[0] });
+            Assert.Equal(new[] { "Search page" }, Attributes(dom, "/fendetra/sprint[1]/sprintBacklog", "name"));
+            Assert.Equal(new[] { "Search" }, Attributes(dom, "/fendetra/sprint[1]/sprintBacklog", "link"));
+            Assert.Equal(new[] { "", "5", "2", "0", "0" }, Attributes(dom, "/fendetra/sprint[1]/sprintBacklog/history", "work"));
+            Assert.Equal(new[] { "Builds too slow" }, Attributes(dom, "/fendetra/sprint[1]/sprintRetrospective", "name"));
+            Assert.Equal(new[] { "Search", "Basket" }, Attributes(dom, "/fendetra/productBacklog", "name"));
+            Assert.Equal(new[] { "Not Done", "Not Done", "Not Done", "Done" }, Attributes(dom, "/fendetra/productBacklog[1]/history", "state"));
+            Assert.Equal("19 records successfully written", success);
+            XmlDocument saved = new XmlDocument();
+            saved.Load(file);
+            Assert.Equal(dom.OuterXml, saved.OuterXml);
+
+            DateTime latest = source.ChangedDates(source.Scrum, "Sprint Backlog Item").Concat(source.ChangedDates(source.Scrum, "Product Backlog Item")).Max();
+            Assert.Equal(latest, exporter.GetLastRevision());
+        }
+
+        [Theory]
+        [InlineData("AgileProject", typeof(MsfAgileExporter), new[] { "Not Done", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "Done" }, new[] { "4", "4", "0" })]
+        [InlineData("CmmiProject", typeof(MsfCmmiExporter), new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "3", "3", "1", "1" })]
+        public void ExporterWritesMsfProjectsAsOnePseudoSprintPerIteration(string project, Type exporterType, string[] taskStates, string[] bugStates, string[] bugWork)
+        {
+            XmlDocument dom;
+            Exporter exporter = Exporter.Create(source.Server.GetProject(project));
+            exporter.BugHours = 4;
+            exporter.WriteToDom(dom = new XmlDocument(), null);
+
+            Assert.IsType(exporterType, exporter);
+            Assert.Equal(new[] { project }, Attributes(dom, "/fendetra/sprint", "name"));
+            Assert.Equal(new[] { "Scenario item" }, Attributes(dom, "/fendetra/productBacklog", "name"));
+            Assert.Equal(taskStates, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Task']/history", "state"));
+            Assert.Equal(bugStates, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Bug']/history", "state"));
+            Assert.Equal(bugWork, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Bug']/history", "work"));
+        }
+
+        [Fact]
+        public void ImporterLoadsAFendetraFileAndFixesTheHistoryDates()
+        {
+            XmlDocument dom;
+            string success;
+            ExportFendetra("ScrumExport", out dom, out success);
+            TeamProjectEx target = source.Server.GetProject("ScrumLoad");
+            string[] populationErrors = null;
+            Importer importer = new Importer(target, "localhost", -10);
+            importer.OnSuccess += (text, errors) => populationErrors = errors;
+            importer.ReadFromFile(file, new Hashtable { { "Red", "Red" } }, null);
+
+            Assert.Empty(populationErrors);
+            Assert.Equal(new int?[] { 1, 2 }, target.GetWorkItems("Sprint").ConvertAll(d => d.Sprint).ToArray());
+            Assert.Equal(1, source.Store.QueryCount("Select ID from WorkItems where [System.TeamProject] = 'ScrumLoad' and [System.WorkItemType] = 'Sprint Retrospective Item'"));
+            TeamProject.BasicDetails search = target.GetWorkItems("Product Backlog Item").Find(d => d.Name == "Search");
+            Assert.Equal("Red", search.Team);
+            TeamProject.BasicDetails page = target.GetSprintBacklogItems(search.Id).Single();
+            Assert.Equal("Search page", page.Name);
+
+            WorkItem item = source.Store.GetWorkItem(page.Id);
+            string[] fileDates = Attributes(dom, "/fendetra/sprint[1]/sprintBacklog/history", "date");
+            for (int rev = 0; rev < fileDates.Length; rev++)
+            {
+                Assert.Equal(DateTime.Parse(fileDates[rev]).AddDays(-10), item.Revisions[rev].Fields["System.ChangedDate"].Value);
+                Assert.Equal("Search page", item.Revisions[rev].Fields["System.Title"].Value);
+            }
+
+            int pbis = target.GetWorkItems("Product Backlog Item").Count;
+            importer = new Importer(target, "localhost", 0);
+            importer.ReadFromDom(dom, "ScrumLoad");
+            using (Stream stream = File.OpenRead(file))
+            {
+                new Importer(target, "localhost", 0).ReadFromStream(stream, new Hashtable(), new Hashtable());
+            }
+            Assert.Equal(pbis * 3, target.GetWorkItems("Product Backlog Item").Count);
+        }
+
+        [Fact]
+        public void ImporterPeeksAndReportsFailedSaves()
+        {
+            XmlDocument dom;
+            string success;
+            ExportFendetra("ScrumExport", out dom, out success);
+            Importer importer = new Importer(source.Server.GetProject("ScrumLoad"), "localhost", 0);
+            DateTime? stamp = null, highest = null;
+            importer.PeekFromFile(file, ref stamp, ref highest);
+            Assert.Equal(new DateTime(2026, 2, 1), stamp);
+            Assert.Equal(Attributes(dom, "//history", "date").Max(), highest.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            Hashtable teams = null, users = null;
+            importer.PeekFromFile(file, ref teams, ref users);
+            Assert.Equal(new[] { "Red" }, teams.Keys.Cast<string>().ToArray());
+            Assert.Equal(new[] { "Bob Baker" }, users.Keys.Cast<string>().ToArray());
+
+            ((XmlElement)dom.SelectSingleNode("//sprintBacklog")).SetAttribute("user", "Nobody Known");
+            string[] populationErrors = null;
+            importer.OnSuccess += (text, errors) => populationErrors = errors;
+            importer.ReadFromDom(dom, "ScrumLoad");
+            Assert.Contains("Failed to add Sprint Backlog: Search page", populationErrors);
+            Assert.Contains("Failed to add Backlog History: Search page", populationErrors);
+        }
+
+        [Fact]
+        public void LoaderDocumentValidatesFendetraFiles()
+        {
+            string error = null;
+            XmlDocument dom;
+            string success;
+            foreach (string project in new[] { "ScrumExport", "AgileProject" })
+            {
+                ExportFendetra(project, out dom, out success);
+                Assert.True(new LoaderDocument(file).IsValid(ref error), error);
+            }
+
+            File.WriteAllText(file, "<fendetra><sprint name='S' start='5 March'/></fendetra>");
+            Assert.StartsWith("XML Validation failed: ", new LoaderDocument(file).ValidationError());
+            File.WriteAllText(file, "<fendetra><unknown/></fendetra>");
+            Assert.False(new LoaderDocument(file).IsValid(ref error));
+            Assert.StartsWith("XML Validation failed: ", error);
+            File.WriteAllText(file, "sprint,backlog");
+            Assert.Equal(file + " does not contain XML", new LoaderDocument(file).ValidationError());
+        }
+
+        private static string[] Attributes(XmlNode node, string xpath, string attribute)
+        {
+            List<string> values = new List<string>();
+            foreach (XmlElement elem in node.SelectNodes(xpath))
+            {
+                values.Add(elem.GetAttribute(attribute));
+            }
+            return values.ToArray();
+        }
+
         private static string[] Values(XmlNode node, string xpath)
         {
             List<string> values = new List<string>();
