@@ -1,3 +1,4 @@
+using System;
 using ComponentLibrary.RebuildService;
 using Microsoft.Win32;
 using Xunit;
@@ -16,21 +17,40 @@ namespace ScrumTools.Tests
             Registry.LocalMachine.CreateSubKey(AgileKey).Close();
         }
 
-        private static RegistryKey RebuilderKey()
+        /// <summary>Mono keeps the registry keys a process has read in memory: a fresh domain sees what other processes wrote.</summary>
+        public class RegistryReader : MarshalByRefObject
         {
-            return Registry.LocalMachine.OpenSubKey(AgileKey + @"\RebuilderService");
+            public string Read(string name)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(AgileKey + @"\RebuilderService"))
+                {
+                    return key == null ? null : (string)key.GetValue(name);
+                }
+            }
+        }
+
+        private static string Read(string name)
+        {
+            AppDomainSetup setup = new AppDomainSetup { ApplicationBase = System.IO.Path.GetDirectoryName(typeof(RegistryReader).Assembly.Location) };
+            AppDomain domain = AppDomain.CreateDomain("registry", null, setup);
+            try
+            {
+                return ((RegistryReader)domain.CreateInstanceAndUnwrap(typeof(RegistryReader).Assembly.FullName, typeof(RegistryReader).FullName)).Read(name);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         [Fact]
         public void SetupWritesTheAccountsAndThePort()
         {
             Assert.Equal(0, Host.Run(Program, ""));
-            using (RegistryKey key = RebuilderKey())
-            {
-                Assert.Equal(@"CORP\TFSSERVICE", key.GetValue("AccessAccount"));
-                Assert.Equal(@"CORP\TFSREPORTS", key.GetValue("ReaderAccount"));
-                Assert.Equal("8080", key.GetValue("PortNumber"));
-            }
+            Assert.Equal(new[] { @"CORP\TFSSERVICE", @"CORP\TFSREPORTS", "8080" }, new[] { Read("AccessAccount"), Read("ReaderAccount"), Read("PortNumber") });
+
+            // the service reads the key as it starts, as after an installation
+            Assert.Equal(0, Host.Run("host/start", ""));
             RebuilderService service = new RebuilderService { Url = Host.RebuilderUrl };
             Assert.Equal(@"CORP\TFSSERVICE", service.GetAccessAccount());
             Assert.Equal(@"CORP\TFSREPORTS", service.GetReaderAccount());
@@ -39,9 +59,9 @@ namespace ScrumTools.Tests
         [Fact]
         public void UninstallRemovesTheKey()
         {
-            Registry.LocalMachine.CreateSubKey(AgileKey + @"\RebuilderService").Close();
+            Assert.Equal(0, Host.Run(Program, ""));
             Assert.Equal(0, Host.Run(Program, "/U"));
-            Assert.Null(RebuilderKey());
+            Assert.Null(Read("AccessAccount"));
         }
 
         [Fact]
