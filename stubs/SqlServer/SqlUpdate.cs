@@ -3,7 +3,7 @@
 // Tables: WorkItemsWere (every revision but the latest), WorkItemsAre and WorkItemsLatest (the
 // latest), WorkItemLongTexts (the long-text values of a revision); columns are the fields' names.
 // Expressions: 'text', numbers, @parameters, columns, CONVERT(datetime, x, 120), SUBSTRING(x, start,
-// length); conditions: = and <> joined by AND, OR and parentheses. Anything else is a SQL error.
+// length); conditions: = joined by AND and parentheses. Anything else is a SQL error.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,7 +24,7 @@ namespace Microsoft.TeamFoundation.SqlServer
 
     internal class SqlUpdate
     {
-        private static readonly Regex tokenPattern = new Regex(@"\s*(\[[^\]]*\]|'(?:[^']|'')*'|@\w+|\d+|<>|!=|[=(),;]|\w+)", RegexOptions.Compiled);
+        private static readonly Regex tokenPattern = new Regex(@"\s*(\[[^\]]*\]|'(?:[^']|'')*'|@\w+|\d+|[=(),;]|\w+)", RegexOptions.Compiled);
 
         private delegate object Expression(Row row);
 
@@ -74,7 +74,7 @@ namespace Microsoft.TeamFoundation.SqlServer
             } while (Accept(","));
             if (Accept("WHERE"))
             {
-                where = ParseOr();
+                where = ParseAnd();
             }
             Accept(";");
             if (position < tokens.Count)
@@ -189,17 +189,6 @@ namespace Microsoft.TeamFoundation.SqlServer
             }
         }
 
-        private Func<Row, bool> ParseOr()
-        {
-            Func<Row, bool> left = ParseAnd();
-            while (Accept("OR"))
-            {
-                Func<Row, bool> l = left, right = ParseAnd();
-                left = row => l(row) || right(row);
-            }
-            return left;
-        }
-
         private Func<Row, bool> ParseAnd()
         {
             Func<Row, bool> left = ParseComparison();
@@ -215,16 +204,14 @@ namespace Microsoft.TeamFoundation.SqlServer
         {
             if (Accept("("))
             {
-                Func<Row, bool> inner = ParseOr();
+                Func<Row, bool> inner = ParseAnd();
                 Expect(")");
                 return inner;
             }
             Expression left = ParseExpression();
-            string op = Next();
+            Expect("=");
             Expression right = ParseExpression();
-            if (op == "=") return row => Compare(left(row), right(row)) == 0;
-            if (op == "<>" || op == "!=") return row => { int? c = Compare(left(row), right(row)); return c != null && c != 0; };
-            throw Syntax(op);
+            return row => Compare(left(row), right(row)) == 0;
         }
 
         private Expression ParseExpression()

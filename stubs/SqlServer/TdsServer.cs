@@ -226,48 +226,18 @@ namespace Microsoft.TeamFoundation.SqlServer
             return Run((string)values[0].Value, parameters, true);
         }
 
+        /// <summary>An NVARCHAR parameter, as SqlClient sends strings.</summary>
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
-            switch (type)
+            if (type != 0xE7)
             {
-                case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
-                case 0xA7: // VARCHAR
-                case 0xAF: // CHAR
-                    {
-                        ushort maxLength = reader.ReadUInt16();
-                        reader.ReadBytes(5);
-                        Encoding encoding = type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252);
-                        if (maxLength != 0xFFFF)
-                        {
-                            ushort length = reader.ReadUInt16();
-                            return length == 0xFFFF ? null : encoding.GetString(reader.ReadBytes(length));
-                        }
-                        if (reader.ReadUInt64() == ulong.MaxValue) return null;
-                        MemoryStream plp = new MemoryStream();
-                        for (uint chunk; (chunk = reader.ReadUInt32()) != 0; )
-                        {
-                            byte[] bytes = reader.ReadBytes((int)chunk);
-                            plp.Write(bytes, 0, bytes.Length);
-                        }
-                        return encoding.GetString(plp.ToArray());
-                    }
-                case 0x26: // INTN
-                    {
-                        reader.ReadByte();
-                        byte length = reader.ReadByte();
-                        switch (length)
-                        {
-                            case 0: return null;
-                            case 1: return (int)reader.ReadByte();
-                            case 2: return (int)reader.ReadInt16();
-                            case 4: return reader.ReadInt32();
-                            default: return reader.ReadInt64();
-                        }
-                    }
+                throw new IOException("TDS type " + type + " is not supported by the stand-in.");
             }
-            throw new IOException("TDS type " + type + " is not supported by the stand-in.");
+            reader.ReadBytes(2 + 5);
+            ushort length = reader.ReadUInt16();
+            return length == 0xFFFF ? null : Encoding.Unicode.GetString(reader.ReadBytes(length));
         }
+
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the server's WIQL engine: the subset the library sends. SELECT list (ignored),
-// FROM WorkItems, WHERE with [fields] or names, 'literals', numbers and @context values compared
-// by = <> < > <= >=, joined by AND/OR and parentheses; ORDER BY fields ASC/DESC.
+// FROM WorkItems, WHERE [field] = 'literal', number or @context value, joined by AND/OR and
+// parentheses; ORDER BY [fields] ASC/DESC.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 {
     internal class Wiql
     {
-        private static readonly Regex tokenPattern = new Regex(@"\s*(\[[^\]]*\]|'(?:[^']|'')*'|@\w+|-?\d+(?:\.\d+)?|<>|<=|>=|!=|[=<>(),]|[\w.]+)", RegexOptions.Compiled);
+        private static readonly Regex tokenPattern = new Regex(@"\s*(\[[^\]]*\]|'(?:[^']|'')*'|@\w+|-?\d+(?:\.\d+)?|[=(),]|[\w.]+)", RegexOptions.Compiled);
 
         private readonly List<string> tokens = new List<string>();
         private readonly IDictionary context;
@@ -112,19 +112,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 return inner;
             }
             string field = FieldName(Next());
-            string op = Next();
+            Expect("=");
             object literal = Literal(Next());
-            switch (op)
-            {
-                case "=": return d => Compare(Value(d, field), literal) == 0;
-                case "<>":
-                case "!=": return d => Compare(Value(d, field), literal) != 0;
-                case "<": return d => Compare(Value(d, field), literal) < 0;
-                case ">": return d => Compare(Value(d, field), literal) > 0;
-                case "<=": return d => Compare(Value(d, field), literal) <= 0;
-                case ">=": return d => Compare(Value(d, field), literal) >= 0;
-            }
-            throw Error("unknown operator " + op);
+            return d => Compare(Value(d, field), literal) == 0;
         }
 
         private object Literal(string token)
@@ -150,21 +140,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             throw Error("value expected, found " + token);
         }
 
-        /// <summary>A [field] or a plain name, by reference name or by friendly name.</summary>
         private static string FieldName(string token)
         {
-            string name = token.Trim('[', ']');
-            switch (name.ToLowerInvariant())
-            {
-                case "id": return "System.Id";
-                case "title": return "System.Title";
-                case "state": return "System.State";
-                case "work item type": return "System.WorkItemType";
-                case "team project": return "System.TeamProject";
-                case "area path": return "System.AreaPath";
-                case "iteration path": return "System.IterationPath";
-            }
-            return name;
+            return token.Trim('[', ']');
         }
 
         private static object Value(WorkItemData item, string field)

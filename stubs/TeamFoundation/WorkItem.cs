@@ -75,30 +75,22 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             return types.Exists(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Imports a WITD: it redefines the type of that name, or adds it.</summary>
+        /// <summary>Imports a WITD that redefines the type of that name.</summary>
         public void Import(string witdXml)
         {
             XmlDocument witd = new XmlDocument();
             witd.LoadXml(witdXml);
             XmlElement typeElem = witd.DocumentElement.SelectSingleNode("WORKITEMTYPE") as XmlElement;
-            if (witd.DocumentElement.NamespaceURI != WorkItemStore.TypeDefNamespace || typeElem == null || typeElem.GetAttribute("name").Length == 0)
+            if (witd.DocumentElement.NamespaceURI != WorkItemStore.TypeDefNamespace || typeElem == null || !Contains(typeElem.GetAttribute("name")))
             {
-                const string message = "TF26177: The work item type definition is not valid: WITD with a named WORKITEMTYPE expected.";
+                const string message = "TF26177: The work item type definition is not valid: WITD with the WORKITEMTYPE of a type of the project expected.";
                 if (ImportEventHandler != null)
                 {
                     ImportEventHandler(this, new ImportEventArgs(ImportSeverity.Error, message));
                 }
                 throw new XmlException(message);
             }
-            string name = typeElem.GetAttribute("name");
-            if (Contains(name))
-            {
-                this[name].Load(witd);
-            }
-            else
-            {
-                types.Add(new WorkItemType(project, witd));
-            }
+            this[typeElem.GetAttribute("name")].Load(witd);
         }
 
         public IEnumerator GetEnumerator()

@@ -37,7 +37,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         private readonly CommonStructureService css;
         private readonly ProjectCollection projects = new ProjectCollection();
         private readonly XmlDocument globalLists = new XmlDocument();
-        private readonly RegisteredLinkTypeCollection linkTypes = new RegisteredLinkTypeCollection("Fixed in Changeset", "Source Code File", "Test Result");
+        private readonly RegisteredLinkTypeCollection linkTypes = new RegisteredLinkTypeCollection("Fixed in Changeset");
         internal readonly SortedDictionary<int, WorkItemData> Items = new SortedDictionary<int, WorkItemData>();
         private int nextId = 1;
 
