@@ -64,7 +64,6 @@ namespace Microsoft.TeamFoundation.Client
 
     public class TeamFoundationServer
     {
-        private readonly string name;
         private readonly WorkItemStore store;
         private readonly CommonStructureService css;
         private readonly Registration registration;
@@ -76,7 +75,6 @@ namespace Microsoft.TeamFoundation.Client
 
         internal TeamFoundationServer(string name, XmlElement definition)
         {
-            this.name = name;
             css = new CommonStructureService();
             registration = new Registration((XmlElement)definition.SelectSingleNode("database"));
             store = new WorkItemStore(this, css);
@@ -85,11 +83,6 @@ namespace Microsoft.TeamFoundation.Client
                 store.AddProject(projectElem);
             }
             Microsoft.TeamFoundation.SqlServer.TdsServer.Start(store, 1433);
-        }
-
-        public string Name
-        {
-            get { return name; }
         }
 
         public void EnsureAuthenticated()

@@ -366,19 +366,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return node.Id; }
         }
 
-        public string Name
-        {
-            get { return node.Name; }
-        }
-
         public string Path
         {
             get { return node.WitPath; }
-        }
-
-        public string Uri
-        {
-            get { return node.Uri; }
         }
 
         public bool HasChildNodes
@@ -406,11 +396,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return nodes.Count; }
         }
 
-        public Node this[int index]
-        {
-            get { return nodes[index]; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return nodes.GetEnumerator();
@@ -424,11 +409,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal WorkItemCollection(List<WorkItem> items)
         {
             this.items = items;
-        }
-
-        public WorkItem this[int index]
-        {
-            get { return items[index]; }
         }
 
         public int Count
