@@ -37,6 +37,27 @@ namespace ScrumTools.Tests
         }
 
         [Fact]
+        public void RebuildFailsWhenTheControllerStaysBusy()
+        {
+            bool refused, registryProblem, waited = false;
+            WaitWhile(() => warehouse.Rebuilding || warehouse.Updating);
+            warehouse.AccessAccount = @"CORP\warehouse";
+            warehouse.ReaderAccount = @"CORP\reports";
+            Assert.True(warehouse.Update());
+            Assert.True(warehouse.Rebuild(out refused, out registryProblem));
+            WaitWhile(() =>
+            {
+                string status = warehouse.RebuildStatus;
+                waited |= status == "Waiting to block";
+                return status == "Rebuilding" || status == "Waiting to block";
+            });
+            Assert.True(waited);
+            Assert.Equal("Rebuild failed", warehouse.RebuildStatus);
+            Assert.False(warehouse.RebuiltOk);
+            WaitWhile(() => warehouse.Updating);
+        }
+
+        [Fact]
         public void RebuildReportsARegistryProblemForEqualAccounts()
         {
             bool refused, registryProblem;

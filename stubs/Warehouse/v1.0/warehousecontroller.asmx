@@ -1,7 +1,7 @@
 <%@ WebService Language="C#" Class="ControllerService" %>
 // Stand-in for TFS's warehouse controller web service (Run, GetWarehouseStatus), served by the
 // host on port 8080. Run starts a processing run - the adapters, then the OLAP cube, each stage
-// lasting WAREHOUSE_STAGE_SECONDS of the host's environment (default 2) - and refuses while one runs.
+// lasting two seconds - and refuses while one runs.
 using System;
 using System.Web.Services;
 
@@ -19,10 +19,7 @@ public class ControllerService : WebService
     private static readonly object sync = new object();
     private static DateTime? runStarted;
 
-    private static TimeSpan Stage
-    {
-        get { return TimeSpan.FromSeconds(double.Parse(Environment.GetEnvironmentVariable("WAREHOUSE_STAGE_SECONDS") ?? "2")); }
-    }
+    private static readonly TimeSpan Stage = TimeSpan.FromSeconds(2);
 
     [WebMethod]
     public bool Run()
