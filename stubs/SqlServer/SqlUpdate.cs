@@ -3,7 +3,8 @@
 // Tables: WorkItemsWere (every revision but the latest), WorkItemsAre and WorkItemsLatest (the
 // latest), WorkItemLongTexts (the long-text values of a revision); columns are the fields' names.
 // Expressions: 'text', numbers, @parameters, columns, CONVERT(datetime, x, 120), SUBSTRING(x, start,
-// length); conditions: = joined by AND and parentheses. Anything else is a SQL error.
+// length); conditions: = joined by AND and parentheses. Anything else is a SQL error. The tables hold
+// UTC, as TFS's do; the revisions keep local time, as TFS's client shows them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -145,7 +146,6 @@ namespace Microsoft.TeamFoundation.SqlServer
                     case "id": return "System.Id";
                     case "rev": return "System.Rev";
                     case "addeddate": return "AddedDate";
-                    case "words": return row.LongTextField;
                 }
             }
             else
@@ -161,24 +161,13 @@ namespace Microsoft.TeamFoundation.SqlServer
 
         private object Get(Row row, string column)
         {
-            string key = Column(row, column);
-            if (key == "AddedDate")
-            {
-                DateTime added;
-                return row.Item.LongTextAdded.TryGetValue(row.Revision + "|" + row.LongTextField, out added) ? added : row.Values["System.ChangedDate"];
-            }
             object value;
-            return row.Values.TryGetValue(key, out value) ? value : null;
+            return row.Values.TryGetValue(Column(row, column), out value) ? value : null;
         }
 
         private void Set(Row row, string column, object value)
         {
             string key = Column(row, column);
-            object old = Get(row, column);
-            if ((old is DateTime || key == "AddedDate") && value is string)
-            {
-                value = Convert(value, 121);
-            }
             if (key == "AddedDate")
             {
                 row.Item.LongTextAdded[row.Revision + "|" + row.LongTextField] = (DateTime)value;
@@ -242,13 +231,10 @@ namespace Microsoft.TeamFoundation.SqlServer
                 Expect("datetime");
                 Expect(",");
                 Expression value = ParseExpression();
-                int style = 121;
-                if (Accept(","))
-                {
-                    style = int.Parse(Next(), CultureInfo.InvariantCulture);
-                }
+                Expect(",");
+                Expect("120");
                 Expect(")");
-                return row => Convert(value(row), style);
+                return row => Convert(value(row));
             }
             if (string.Equals(token, "SUBSTRING", StringComparison.OrdinalIgnoreCase))
             {
@@ -275,13 +261,13 @@ namespace Microsoft.TeamFoundation.SqlServer
             return text.Substring(Math.Max(from, 0), Math.Min(count, text.Length - Math.Max(from, 0)));
         }
 
-        /// <summary>CONVERT(datetime, text, 120 or 121): ODBC canonical, yyyy-mm-dd hh:mi:ss[.mmm].</summary>
-        private static object Convert(object value, int style)
+        /// <summary>CONVERT(datetime, text, 120): ODBC canonical, yyyy-mm-dd hh:mi:ss, in UTC; gives local time.</summary>
+        private static object Convert(object value)
         {
-            if (value == null || value is DateTime) return value;
+            if (value == null) return null;
             DateTime date;
-            if ((style != 120 && style != 121) || !DateTime.TryParseExact(System.Convert.ToString(value, CultureInfo.InvariantCulture).Trim(),
-                new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.fff", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+            if (!DateTime.TryParseExact(System.Convert.ToString(value, CultureInfo.InvariantCulture).Trim(), "yyyy-MM-dd HH:mm:ss",
+                CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out date))
             {
                 throw new SqlError(241, "Conversion failed when converting date and/or time from character string.");
             }
@@ -291,10 +277,6 @@ namespace Microsoft.TeamFoundation.SqlServer
         private static int? Compare(object left, object right)
         {
             if (left == null || right == null) return null;
-            if (left is DateTime || right is DateTime)
-            {
-                return ((DateTime)Convert(left, 121)).CompareTo((DateTime)Convert(right, 121));
-            }
             if (left is string || right is string)
             {
                 return string.Compare(System.Convert.ToString(left, CultureInfo.InvariantCulture), System.Convert.ToString(right, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
