@@ -46,8 +46,15 @@ namespace ScrumTools.Tests
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\VisualStudio\9.0\TeamFoundation\Servers"))
             {
                 key.SetValue("tfs.example", "http://tfs.example:8080");
+                try
+                {
+                    Assert.Contains("tfs.example", TeamServer.GetServerNames());
+                }
+                finally
+                {
+                    key.DeleteValue("tfs.example");
+                }
             }
-            Assert.Contains("tfs.example", TeamServer.GetServerNames());
         }
 
         [Fact]

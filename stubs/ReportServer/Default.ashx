@@ -22,7 +22,7 @@ public class ReportServerHandler : IHttpHandler
         {
             Fail(context, 400, "The value for parameter 'rs:Command' is not valid. (rsInvalidParameter)");
         }
-        else if (item.Trim('/').IndexOfAny(new char[] { '/', '\\', '.' }) >= 0 || !File.Exists(file))
+        else if (!File.Exists(file))
         {
             Fail(context, 404, "The item '" + item + "' cannot be found. (rsItemNotFound)");
         }

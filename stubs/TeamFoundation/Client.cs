@@ -54,7 +54,7 @@ namespace Microsoft.TeamFoundation.Client
                     }
                     XmlDocument definition = new XmlDocument();
                     definition.Load(file);
-                    server = new TeamFoundationServer(name, definition.DocumentElement);
+                    server = new TeamFoundationServer(definition.DocumentElement);
                     servers[name] = server;
                 }
                 return server;
@@ -73,7 +73,7 @@ namespace Microsoft.TeamFoundation.Client
             get { return Path.Combine(Path.GetDirectoryName(typeof(TeamFoundationServer).Assembly.Location), "TeamFoundation"); }
         }
 
-        internal TeamFoundationServer(string name, XmlElement definition)
+        internal TeamFoundationServer(XmlElement definition)
         {
             css = new CommonStructureService();
             registration = new Registration((XmlElement)definition.SelectSingleNode("database"));

@@ -9,7 +9,6 @@ namespace Microsoft.TeamFoundation.Server
     public class ProjectInfo
     {
         public string Uri { get; internal set; }
-        public string Name { get; internal set; }
     }
 
     public class NodeInfo
@@ -75,7 +74,7 @@ namespace Microsoft.TeamFoundation.Server
 
         internal CssNode[] AddProject(string name)
         {
-            ProjectInfo info = new ProjectInfo { Name = name, Uri = "vstfs:///Classification/TeamProject/" + Guid.NewGuid() };
+            ProjectInfo info = new ProjectInfo { Uri = "vstfs:///Classification/TeamProject/" + Guid.NewGuid() };
             projects[name] = info;
             CssNode[] roots = new CssNode[] { NewNode("Area", name, info.Uri, true, null), NewNode("Iteration", name, info.Uri, false, null) };
             structures[info.Uri] = roots;

@@ -1,6 +1,6 @@
 // Stand-in for the server's WIQL engine: the subset the library sends. SELECT list (ignored),
 // FROM WorkItems, WHERE [field] = 'literal', number or @context value, joined by AND/OR and
-// parentheses; ORDER BY [fields] ASC/DESC.
+// parentheses; ORDER BY [fields], ascending.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         private readonly IDictionary context;
         private int position;
         private readonly Func<WorkItemData, bool> where = d => true;
-        private readonly List<KeyValuePair<string, bool>> orderBy = new List<KeyValuePair<string, bool>>();
+        private readonly List<string> orderBy = new List<string>();
 
         public Wiql(string wiql, IDictionary context)
         {
@@ -48,10 +48,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 Expect("by");
                 do
                 {
-                    string field = FieldName(Next());
-                    bool descending = Is("desc");
-                    if (Is("asc") || Is("desc")) position++;
-                    orderBy.Add(new KeyValuePair<string, bool>(field, descending));
+                    orderBy.Add(FieldName(Next()));
                 } while (Accept(","));
             }
             if (position < tokens.Count)
@@ -67,14 +64,14 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             {
                 if (where(item)) result.Add(item);
             }
-            List<KeyValuePair<string, bool>> keys = new List<KeyValuePair<string, bool>>(orderBy);
-            keys.Add(new KeyValuePair<string, bool>("System.Id", false));
+            List<string> keys = new List<string>(orderBy);
+            keys.Add("System.Id");
             result.Sort((a, b) =>
             {
-                foreach (KeyValuePair<string, bool> key in keys)
+                foreach (string key in keys)
                 {
-                    int order = Compare(Value(a, key.Key), Value(b, key.Key));
-                    if (order != 0) return key.Value ? -order : order;
+                    int order = Compare(Value(a, key), Value(b, key));
+                    if (order != 0) return order;
                 }
                 return 0;
             });

@@ -270,11 +270,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.defs = defs;
         }
 
-        public int Count
-        {
-            get { return defs.Count; }
-        }
-
         public FieldDefinition this[string name]
         {
             get
@@ -317,11 +312,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public int Count
         {
             get { return values.Count; }
-        }
-
-        public string this[int index]
-        {
-            get { return values[index]; }
         }
 
         public bool Contains(string value)
@@ -649,11 +639,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.item = item;
             this.values = values;
             this.defs = defs;
-        }
-
-        public int Count
-        {
-            get { return defs.Count; }
         }
 
         public Field this[string name]

@@ -250,7 +250,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
     }
 
-    public class ProjectCollection : IEnumerable
+    public class ProjectCollection
     {
         private readonly List<Project> projects = new List<Project>();
 
@@ -280,11 +280,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 }
                 return project;
             }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return projects.GetEnumerator();
         }
     }
 
@@ -547,11 +542,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return Added.Count > 0 || Removed.Count > 0; }
         }
 
-        public int Count
-        {
-            get { return links.Count; }
-        }
-
         public int Add(Link link)
         {
             if (links.Exists(l => l.SameAs(link)))
@@ -572,11 +562,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             {
                 Removed.Add(link);
             }
-        }
-
-        public bool Contains(Link link)
-        {
-            return links.Contains(link);
         }
 
         public IEnumerator GetEnumerator()
