@@ -66,6 +66,8 @@ namespace ScrumTools.Tests
                 AddMsfItem(project, "Task", "Task", 6);
                 AddMsfItem(project, "Bug", "Bug", 3);
             }
+            AddMsfItem("CmmiProject", "Issue", "Issue", 0);
+            AddMsfItem("CmmiProject", "Review", "Review", 0);
         }
 
         private void AddMsfItem(string project, string agileType, string cmmiType, double work)
@@ -228,21 +230,24 @@ namespace ScrumTools.Tests
         }
 
         [Theory]
-        [InlineData("AgileProject", typeof(MsfAgileExporter), new[] { "Not Done", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "Done" }, new[] { "4", "4", "0" })]
-        [InlineData("CmmiProject", typeof(MsfCmmiExporter), new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "3", "3", "1", "1" })]
-        public void ExporterWritesMsfProjectsAsOnePseudoSprintPerIteration(string project, Type exporterType, string[] taskStates, string[] bugStates, string[] bugWork)
+        [InlineData("AgileProject", typeof(MsfAgileExporter), new[] { "Not Done", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "Done" }, new[] { "4", "4", "0" }, new string[0])]
+        [InlineData("CmmiProject", typeof(MsfCmmiExporter), new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "Not Done", "In Progress", "In Progress", "Done" }, new[] { "3", "3", "1", "1" }, new[] { "9", "9", "0", "5", "5", "0" })]
+        public void ExporterWritesMsfProjectsAsOnePseudoSprintPerIteration(string project, Type exporterType, string[] taskStates, string[] bugStates, string[] bugWork, string[] issueAndReviewWork)
         {
             XmlDocument dom;
             Exporter exporter = Exporter.Create(source.Server.GetProject(project));
             exporter.BugHours = 4;
+            exporter.IssueHours = 9;
+            exporter.ReviewHours = 5;
             exporter.WriteToDom(dom = new XmlDocument(), null);
 
             Assert.IsType(exporterType, exporter);
             Assert.Equal(new[] { project }, Attributes(dom, "/fendetra/sprint", "name"));
             Assert.Equal(new[] { "Scenario item" }, Attributes(dom, "/fendetra/productBacklog", "name"));
-            Assert.Equal(taskStates, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Task']/history", "state"));
+            Assert.Equal(taskStates, Attributes(dom, "/fendetra/sprint/sprintBacklog[@name='Task item']/history", "state"));
             Assert.Equal(bugStates, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Bug']/history", "state"));
             Assert.Equal(bugWork, Attributes(dom, "/fendetra/sprint/sprintBacklog[@type='Bug']/history", "work"));
+            Assert.Equal(issueAndReviewWork, Attributes(dom, "/fendetra/sprint/sprintBacklog[@name='Issue item' or @name='Review item']/history", "work"));
         }
 
         [Fact]

@@ -145,6 +145,8 @@ namespace ScrumTools.Tests
             Assert.Equal("High", Item(pbi.Id).Risk);
 
             scrum.ChangeOwner(sbi.Id, pbi.Id);
+            scrum.ChangeOwner(sbi.Id, pbi.Id);
+            Assert.Equal(pbi.Id, scrum.GetProductBacklogItems(sbi.Id)[0].Id);
             scrum.ChangeOwner(sbi.Id, other.Id);
             Assert.Empty(scrum.GetSprintBacklogItems(pbi.Id));
             Assert.Equal(sbi.Id, scrum.GetSprintBacklogItems(other.Id)[0].Id);

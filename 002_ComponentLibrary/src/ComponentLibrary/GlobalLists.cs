@@ -379,6 +379,7 @@ namespace ComponentLibrary
 
         private void ImportUpdatedWIT(XmlDocument exportedWIT)
         {
+            project.WorkItemTypes.ImportEventHandler += new ImportEventHandler(WorkItemTypesImportHandler);
             project.WorkItemTypes.Import(exportedWIT.OuterXml);
         }
 

@@ -428,8 +428,8 @@ namespace ComponentLibrary
 
         public void ChangeOwner( int itemId, int owningPbiId )
         {
-            WorkItem pbi = wis.GetWorkItem( owningPbiId );
             RemoveOwner( itemId );
+            WorkItem pbi = wis.GetWorkItem( owningPbiId );
 
             pbi.Links.Add( new RelatedLink( itemId ) );
             pbi.Save();

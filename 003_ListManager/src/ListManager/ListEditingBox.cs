@@ -184,6 +184,7 @@ namespace Fendetra.TeamSystem.Scrum.ListManager
       this.ItemName.Size = new System.Drawing.Size(208, 20);
       this.ItemName.TabIndex = 9;
       this.ItemName.KeyDown += new System.Windows.Forms.KeyEventHandler(this.OnItemNameKeyDown);
+      this.ItemName.MouseUp += new System.Windows.Forms.MouseEventHandler(this.OnItemNameMouseUp);
       // 
       // ListOfItems
       // 

@@ -169,8 +169,9 @@ namespace ComponentLibrary
                 }
                 else if (ItemNeedsNotionalWork(item.Type.Name))
                 {
-                    workRemaining[icount] = lastState == "Closed" ? 0 : bugHours;
-                    estimatedEffort[icount] = bugHours;
+                    int hours = item.Type.Name == "Issue" ? issueHours : item.Type.Name == "Review" ? reviewHours : bugHours;
+                    workRemaining[icount] = lastState == "Closed" ? 0 : hours;
+                    estimatedEffort[icount] = hours;
                 }
 
                 historyState[icount++] = TranslateState(lastState, wasWorkedOn, item.Type.Name);
