@@ -9,20 +9,12 @@ namespace ScrumTools.Tests
     {
         private readonly RebuilderService service = new RebuilderService { Url = Host.RebuilderUrl };
 
-        // GetStatus throws until a first rebuild has been started: the service's own behaviour.
         private void WaitForRebuildToEnd()
         {
             for (int i = 0; i < 100; i++)
             {
-                try
-                {
-                    string status = service.GetStatus();
-                    if (status != "Rebuilding" && status != "Waiting to block") return;
-                }
-                catch (System.Web.Services.Protocols.SoapException)
-                {
-                    return;
-                }
+                string status = service.GetStatus();
+                if (status != "Rebuilding" && status != "Waiting to block") return;
                 Thread.Sleep(200);
             }
         }
@@ -39,7 +31,12 @@ namespace ScrumTools.Tests
         [Fact]
         public void StartRebuildsAndStatusFollowsTheRebuild()
         {
-            service.SetAccessAccount(@"CORP\tfsaccess");
+            // a service that has started no rebuild yet
+            Assert.Equal(0, Host.Run("host/start", ""));
+            Assert.Equal("Rebuild failed", service.GetStatus());
+
+            // an account name with a space stays one argument of SetupWarehouse
+            service.SetAccessAccount(@"NT AUTHORITY\NETWORK SERVICE");
             service.SetReaderAccount(@"CORP\tfsreader");
             WaitForRebuildToEnd();
 

@@ -27,7 +27,7 @@ public class RebuilderService : System.Web.Services.WebService {
 
     private bool UpdatedOk
     {
-        get { return (bool)Application["UpdatedOk"]; }
+        get { return Application["UpdatedOk"] != null && (bool)Application["UpdatedOk"]; }
         set { Application["UpdatedOk"] = value; }
     }
     
@@ -50,35 +50,40 @@ public class RebuilderService : System.Web.Services.WebService {
     [WebMethod(Description="Start the rebuilding of the warehouse, 0=ok, 1=failed, 2=bad/missing registry entries")]
     public int Start()
     {
-        EventLog log = OpenLog();
-
-        try
+        using (EventLog log = OpenLog())
         {
-            bool ok = Process != null && !Process.HasExited;
-
-            if (!ok)
+            try
             {
-                ok = CheckRegistryEntries();
-                if(!ok)
+                bool ok = Process != null && !Process.HasExited;
+
+                if (!ok)
                 {
-                    log.WriteEntry("Bad or missing Registry entries");
-                    return 2;
+                    ok = CheckRegistryEntries();
+                    if(!ok)
+                    {
+                        log.WriteEntry("Bad or missing Registry entries");
+                        return 2;
+                    }
+
+                    log.WriteEntry("Attempting to Start Rebuild, access = " + access + ", reader = " + reader + ".");
+                    if (Process != null)
+                    {
+                        Process.Dispose();
+                    }
+                    Process = StartRebuild();
+
+                    return 0;
                 }
-
-                log.WriteEntry("Attempting to Start Rebuild, access = " + access + ", reader = " + reader + ".");
-                Process = StartRebuild();
-
-                return 0;
             }
-        }
-        catch(Exception e)
-        {
-            log.WriteEntry( "Exception caught: " + e.Message );
-        }
+            catch(Exception e)
+            {
+                log.WriteEntry( "Exception caught: " + e.Message );
+            }
 
-        log.WriteEntry("Rebuild not started");
+            log.WriteEntry("Rebuild not started");
 
-        return 1;              
+            return 1;              
+        }
     }
     
     private EventLog OpenLog()
@@ -103,7 +108,7 @@ public class RebuilderService : System.Web.Services.WebService {
     [WebMethod(Description="Get the rebuilding status")]
     public string GetStatus()
     {
-        if(Process.HasExited || CouldNotBlock)
+        if(Process == null || Process.HasExited || CouldNotBlock)
         {
             return UpdatedOk ? "Successful rebuild" : "Rebuild failed";
         }
@@ -190,7 +195,7 @@ public class RebuilderService : System.Web.Services.WebService {
 
         sr.WriteLine("cd \"" + programFilesPath + "\\Microsoft Visual Studio 2005 Team Foundation Server\\Tools\"");
         
-        sr.WriteLine("Setupwarehouse -v -s " + machinename + " -d TfsWarehouse -c Warehouseschema.xml -a " + access + " -ra " + reader + " -rebuild -mturl http://" + machinename + ":8080");
+        sr.WriteLine("Setupwarehouse -v -s " + machinename + " -d TfsWarehouse -c Warehouseschema.xml -a \"" + access + "\" -ra \"" + reader + "\" -rebuild -mturl http://" + machinename + ":8080");
        
         sr.WriteLine("exit");
         sr.Close();
@@ -220,8 +225,10 @@ public class RebuilderService : System.Web.Services.WebService {
     private string GetRegistryValue(string name)
     {
         RegistryKey HKLM = Registry.LocalMachine;
-        RegistryKey keyFendetra = HKLM.OpenSubKey("SOFTWARE").OpenSubKey("Fendetra").OpenSubKey("Agile Software Development with Scrum");
-        return keyFendetra.OpenSubKey("RebuilderService").GetValue(name) as string;
+        using (RegistryKey keyService = HKLM.OpenSubKey(@"SOFTWARE\Fendetra\Agile Software Development with Scrum\RebuilderService"))
+        {
+            return keyService.GetValue(name) as string;
+        }
     }
     
     private bool SetRegistryValue(string name, string value)
@@ -229,8 +236,10 @@ public class RebuilderService : System.Web.Services.WebService {
         try
         {
             RegistryKey HKLM = Registry.LocalMachine;
-            RegistryKey keyFendetra = HKLM.CreateSubKey("SOFTWARE").CreateSubKey("Fendetra").CreateSubKey("Agile Software Development with Scrum");
-            keyFendetra.CreateSubKey("RebuilderService").SetValue(name, value);
+            using (RegistryKey keyService = HKLM.CreateSubKey(@"SOFTWARE\Fendetra\Agile Software Development with Scrum\RebuilderService"))
+            {
+                keyService.SetValue(name, value);
+            }
             return true;
         }
         catch
