@@ -21,11 +21,13 @@ namespace RebuilderSetup
                     key.SetValue("AccessAccount", GetAccountName());
                     key.SetValue("ReaderAccount", GetReaderName());
                     key.SetValue("PortNumber", "8080");
+                    key.Close();
                 }
                 else
                 {
                     agileKey.DeleteSubKey("RebuilderService");
                 }
+                agileKey.Close();
 
                 return 0;
             }
@@ -40,8 +42,10 @@ namespace RebuilderSetup
             XmlDocument xmlDocument = new XmlDocument();
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(@"http://localhost/ReportServer?%2fTfsReportDS&rs:Command=GetDataSourceContents");
             request.UseDefaultCredentials = true;
-            HttpWebResponse response = (HttpWebResponse) request.GetResponse();
-            xmlDocument.Load(response.GetResponseStream());
+            using (HttpWebResponse response = (HttpWebResponse) request.GetResponse())
+            {
+                xmlDocument.Load(response.GetResponseStream());
+            }
             return xmlDocument.DocumentElement.GetElementsByTagName("UserName")[0].InnerText;
         }
 
@@ -60,7 +64,7 @@ namespace RebuilderSetup
         private static RegistryKey GetAgileKey()
         {
             RegistryKey registryKey = Registry.LocalMachine;
-            return registryKey.OpenSubKey("SOFTWARE").OpenSubKey("Fendetra").OpenSubKey("Agile Software Development with Scrum", true);
+            return registryKey.OpenSubKey(@"SOFTWARE\Fendetra\Agile Software Development with Scrum", true);
         }
     }
 }
