@@ -25,6 +25,8 @@ namespace ScrumTools.Tests
         public void NumericTextBoxTakesDigitsUpToMaxDigits()
         {
             NumericTextBox box = new NumericTextBox { MaxDigits = 2 };
+            int presses = 0;
+            box.KeyPress += (sender, e) => presses++;
             Assert.Null(box.Value);
             Assert.True(Type(box, Keys.D4, '4'));
             Assert.False(Type(box, Keys.A, 'a'));
@@ -32,8 +34,15 @@ namespace ScrumTools.Tests
             Assert.False(Type(box, Keys.D7, '7'));
             Assert.True(Type(box, Keys.Back, '\b'));
             Assert.Equal(42, box.Value);
+            Assert.Equal(5, presses);
             box.Value = null;
             Assert.Equal("", box.Text);
+
+            // without a limit more digits can be typed than an int holds
+            box.MaxDigits = null;
+            box.Text = "1234567890";
+            Assert.True(Type(box, Keys.D1, '1'));
+            Assert.Null(box.Value);
         }
 
         [Fact]
@@ -54,8 +63,10 @@ namespace ScrumTools.Tests
             using (Bitmap bitmap = new Bitmap(tabs.Width, tabs.Height))
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
-                typeof(TabControlEx).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(tabs, new object[] { new PaintEventArgs(graphics, tabs.ClientRectangle) });
+                MethodInfo paint = typeof(TabControlEx).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance);
+                paint.Invoke(tabs, new object[] { new PaintEventArgs(graphics, tabs.ClientRectangle) });
+                tabs.TabPages.Clear();
+                paint.Invoke(tabs, new object[] { new PaintEventArgs(graphics, tabs.ClientRectangle) });
             }
             form.Close();
         }

@@ -186,9 +186,22 @@ namespace ScrumTools.Tests
                          source.ChangedDates(target, "Sprint Backlog Item").ConvertAll(d => d.ToString("s")));
 
             int lastId = target.GetWorkItems("Sprint").ConvertAll(d => d.Id).Max();
+            int refreshes = 0;
+            target.OnPhase1 += message => refreshes += message.StartsWith("Refreshing") ? 1 : 0;
+            source.Server.AddTreeStructureToProject(@"\Legacy", "ScrumImport", Node.TreeType.Area);
             target.Import(dom, true, null, source.Server.WitDBConnectionString);
             TeamProject.BasicDetails shifted = target.GetWorkItems("Sprint").Find(d => d.Name == "Sprint 2" && d.Id > lastId);
             Assert.Equal(DateTime.Today, shifted.StartDate.Value.AddDays(5));
+            Assert.Equal(1, refreshes); // the new areas and iterations are there at once
+
+            // an export without sprints has nothing to shift the dates by
+            foreach (XmlNode sprint in dom.SelectNodes("//Sprint"))
+            {
+                sprint.ParentNode.RemoveChild(sprint);
+            }
+            int pages = target.GetWorkItems("Sprint Backlog Item").Count;
+            target.Import(dom, true, null, source.Server.WitDBConnectionString);
+            Assert.Equal(pages + 2, target.GetWorkItems("Sprint Backlog Item").Count);
         }
 
         private Exporter ExportFendetra(string project, out XmlDocument dom, out string success)

@@ -100,6 +100,9 @@ namespace ScrumTools.Tests
             scrum.AddSetting("Days", "5");
             scrum.DeleteSetting("Hours", "6");
             Assert.Equal(new List<string> { "Days=5" }, scrum.GetSettings());
+
+            // an MSF project has no Product Backlog Item whose Team field could take the list
+            Assert.False(GlobalListsOf("AgileProject").UpdateWorkItem("Product Backlog Item", "Team", "TeamsAgileProject"));
         }
 
         [Fact]
@@ -138,6 +141,7 @@ namespace ScrumTools.Tests
             pbi = Item(pbi.Id);
             pbi.WorkRemaining = 5;
             pbi.Risk = "High";
+            Assert.Equal("High", pbi.Clone().Risk);
             scrum.UpdateWorkItem(pbi);
             scrum.ChangeState(pbi.Id, "Done");
             Assert.Equal("Done", Item(pbi.Id).State);
@@ -151,6 +155,10 @@ namespace ScrumTools.Tests
             Assert.Empty(scrum.GetSprintBacklogItems(pbi.Id));
             Assert.Equal(sbi.Id, scrum.GetSprintBacklogItems(other.Id)[0].Id);
             Assert.Equal(other.Id, scrum.GetProductBacklogItems(sbi.Id)[0].Id);
+            WorkItemStore store = (WorkItemStore)TeamFoundationServerFactory.GetServer("localhost", new UICredentialsProvider()).GetService(typeof(WorkItemStore));
+            WorkItem task = store.GetWorkItem(sbi.Id);
+            task.Links.Add(new ExternalLink(new RegisteredLinkType("Fixed in Changeset"), "vstfs:///VersionControl/Changeset/12"));
+            task.Save();
             scrum.RemoveOwner(sbi.Id);
             Assert.Contains(scrum.GetUnallocatedSprintBacklogItems(), d => d.Id == sbi.Id);
 

@@ -211,6 +211,7 @@ namespace ComponentLibrary
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -273,6 +274,7 @@ namespace ComponentLibrary
             catch (Exception x)
             {
                 string message = x.Message;
+                throw;
             }
         }
 
@@ -380,7 +382,14 @@ namespace ComponentLibrary
         private void ImportUpdatedWIT(XmlDocument exportedWIT)
         {
             project.WorkItemTypes.ImportEventHandler += new ImportEventHandler(WorkItemTypesImportHandler);
-            project.WorkItemTypes.Import(exportedWIT.OuterXml);
+            try
+            {
+                project.WorkItemTypes.Import(exportedWIT.OuterXml);
+            }
+            finally
+            {
+                project.WorkItemTypes.ImportEventHandler -= new ImportEventHandler(WorkItemTypesImportHandler);
+            }
         }
 
         private void UpdateExportedGlobalListName(XmlNodeList nodes, string listName)

@@ -30,17 +30,19 @@ namespace ComponentLibrary
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
             e.Handled = !charValid;
+            base.OnKeyPress(e);
         }
 
         /// <summary>
-        /// Value in the textbox (returns null if the Text is empty)
+        /// Value in the textbox (returns null if the Text is empty or too large for an int)
         /// </summary>
         public int? Value
         {
             get
             {
-                if (Text.Length > 0)
-                    return int.Parse(Text);
+                int value;
+                if (Text.Length > 0 && int.TryParse(Text, out value))
+                    return value;
                 return null;
             }
             set

@@ -181,7 +181,14 @@ namespace ComponentLibrary
             {
                 UpdateAsssignedElement();
                 project.WorkItemTypes.ImportEventHandler += new ImportEventHandler( WorkItemTypesImportHandler );
-                project.WorkItemTypes.Import( dom.OuterXml );
+                try
+                {
+                    project.WorkItemTypes.Import( dom.OuterXml );
+                }
+                finally
+                {
+                    project.WorkItemTypes.ImportEventHandler -= new ImportEventHandler( WorkItemTypesImportHandler );
+                }
             }
 
             private void WorkItemTypesImportHandler( object sender, ImportEventArgs e )
@@ -440,12 +447,12 @@ namespace ComponentLibrary
             WorkItem wi = wis.GetWorkItem( itemId );
             List<RelatedLink> links = new List<RelatedLink>();
 
-            foreach( RelatedLink link in wi.Links )
+            foreach( Link link in wi.Links )
             {
-                WorkItem linked = wis.GetWorkItem( link.RelatedWorkItemId );
-                if( linked.Type.Name == "Product Backlog Item" )
+                RelatedLink rLink = link as RelatedLink;
+                if( rLink != null && wis.GetWorkItem( rLink.RelatedWorkItemId ).Type.Name == "Product Backlog Item" )
                 {
-                    links.Add( link );
+                    links.Add( rLink );
                 }
             }
             foreach( RelatedLink link in links )
@@ -709,6 +716,7 @@ namespace ComponentLibrary
                     team = this.team,
                     effort = this.effort,
                     value = this.value,
+                    risk = this.risk,
                     description = this.description,
                     areaPath = (this.areaPath == null ? null : (string)this.areaPath.Clone())
                 };

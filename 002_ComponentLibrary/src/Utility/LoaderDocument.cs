@@ -46,6 +46,7 @@ namespace ComponentLibrary
             var resourceName = "ComponentLibrary.Loader3.xsd";
             Stream xsd = assembly.GetManifestResourceStream(resourceName);
             XmlSchema schema = XmlSchema.Read(xsd, new ValidationEventHandler(this.CheckSchema));
+            xsd.Close();
             var schemas = new XmlSchemaSet();
             schemas.Add(schema);
             schemas.Compile();

@@ -16,23 +16,21 @@ namespace ComponentLibrary
         {
             List<History> list = new List<History>();
             History history;
-            string date;
+            DateTime date;
 
             foreach (Revision revision in revisions)
             {
                 try
                 {
                     history = new History();
-                    date = (string)revision.Fields["System.Title"].Value;
+                    date = (DateTime)revision.Fields["System.ChangedDate"].Value;
                     history.state = (string)revision.Fields["System.State"].Value;
                     history.id = backlogId;
-                    history.date = DateTime.Parse(date.Substring(0, 19));
+                    history.date = date;
                     history.work = (int)revision.Fields["Fendetra.VSTS.Scrum.WorkRemaining"].Value;
                     list.Add(history);
                 }
                 catch (NullReferenceException) { } // null state
-                catch (ArgumentOutOfRangeException) { } // datetime parsing problem
-                catch (FormatException) { } // datetime parsing problem
             }
             return list;
         }

@@ -315,8 +315,8 @@ namespace ComponentLibrary
                 wis.RefreshCache();
                 wis.SyncToCache();
                 refreshCount++;
-                if (wis.Projects[project.Name].AreaRootNodes.Count == areaRootsAdded &&
-                    wis.Projects[project.Name].IterationRootNodes.Count == iterationRootsAdded)
+                if (wis.Projects[project.Name].AreaRootNodes.Count >= areaRootsAdded &&
+                    wis.Projects[project.Name].IterationRootNodes.Count >= iterationRootsAdded)
                 {
                     break;
                 }
@@ -445,6 +445,8 @@ namespace ComponentLibrary
                 nodeXPath = Resources.FieldReferenceNameSprintEnd + "/@" + Resources.Value;
                 endDates.Add(DateTime.Parse(sprintRevNode.SelectSingleNode(nodeXPath).Value));
             }
+            if (startDates.Count == 0)
+                return 0;
             int latestSprintIndex = 0;
             for (int index = 1; index < startDates.Count; index++)
             {
@@ -691,8 +693,9 @@ namespace ComponentLibrary
                             }
                         }
                     }
-                    catch
+                    catch (Exception exception)
                     {
+                        status.AddError("Original Id " + id + " (" + child.Name + "): " + exception.Message);
                     }
                 }
 
@@ -810,7 +813,7 @@ namespace ComponentLibrary
                 {
                     messages.Append(" \nField " + f.Name + " is invalid");
                     messages.Append(" \nStatus " + f.Status.ToString());
-                    messages.Append(" \nValue " + f.Value.ToString());
+                    messages.Append(" \nValue " + f.Value);
                     if (f.Status == FieldStatus.InvalidListValue)
                     {
                         messages.Append(" \n");

@@ -36,6 +36,8 @@ namespace ComponentLibrary
 
         protected override void OnPaint(PaintEventArgs e)
         {
+            if (this.SelectedTab == null)
+                return;
 
             Rectangle tabBorder = this.SelectedTab.Bounds;
             StringFormat vertFmt = new StringFormat();
@@ -77,6 +79,7 @@ namespace ComponentLibrary
                     e.Graphics.DrawString(tp.Text, tp.Font, sb, tabTextArea, vertFmt);
 
             }
+            vertFmt.Dispose();
 
         }
 
