@@ -20,6 +20,11 @@ namespace ComponentLibraryExample
                     scrum = project;
                 }
             }
+            if (scrum == null)
+            {
+                Console.WriteLine("The server has no Scrum project.");
+                return;
+            }
 
             scrum.AddTeam("Red Team");
             TeamProject.BasicDetails sprint = scrum.CreateSprint(1, "Sprint 1", DateTime.Today, DateTime.Today.AddDays(14));

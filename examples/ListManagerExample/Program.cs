@@ -18,6 +18,11 @@ namespace ListManagerExample
             string file = args[0];
             GlobalListsDef lists = DataSourceProvider.CreateInstance<GlobalListsDef>(file);
             GlobalListDef list = args.Length > 1 ? lists.GlobalLists.Find(l => l.Name == args[1]) : lists.GlobalLists[0];
+            if (list == null)
+            {
+                Console.WriteLine("{0} has no list named {1}.", file, args[1]);
+                return;
+            }
 
             ListEditingBox box = new ListEditingBox();
             box.ListItems = list.ListItems;
