@@ -19,9 +19,14 @@ namespace ScrumTools.Tests
             scrum = server.GetProject("ScrumProject");
         }
 
+        private static WorkItemStore Store()
+        {
+            return (WorkItemStore)TeamFoundationServerFactory.GetServer("localhost", new UICredentialsProvider()).GetService(typeof(WorkItemStore));
+        }
+
         private static GlobalLists GlobalListsOf(string projectName)
         {
-            WorkItemStore store = (WorkItemStore)TeamFoundationServerFactory.GetServer("localhost", new UICredentialsProvider()).GetService(typeof(WorkItemStore));
+            WorkItemStore store = Store();
             return new GlobalLists(store, store.Projects[projectName]);
         }
 
@@ -155,8 +160,7 @@ namespace ScrumTools.Tests
             Assert.Empty(scrum.GetSprintBacklogItems(pbi.Id));
             Assert.Equal(sbi.Id, scrum.GetSprintBacklogItems(other.Id)[0].Id);
             Assert.Equal(other.Id, scrum.GetProductBacklogItems(sbi.Id)[0].Id);
-            WorkItemStore store = (WorkItemStore)TeamFoundationServerFactory.GetServer("localhost", new UICredentialsProvider()).GetService(typeof(WorkItemStore));
-            WorkItem task = store.GetWorkItem(sbi.Id);
+            WorkItem task = Store().GetWorkItem(sbi.Id);
             task.Links.Add(new ExternalLink(new RegisteredLinkType("Fixed in Changeset"), "vstfs:///VersionControl/Changeset/12"));
             task.Save();
             scrum.RemoveOwner(sbi.Id);

@@ -41,7 +41,7 @@ namespace ComponentLibrary
             get
             {
                 int value;
-                if (Text.Length > 0 && int.TryParse(Text, out value))
+                if (int.TryParse(Text, out value))
                     return value;
                 return null;
             }

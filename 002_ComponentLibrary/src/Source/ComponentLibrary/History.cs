@@ -16,17 +16,15 @@ namespace ComponentLibrary
         {
             List<History> list = new List<History>();
             History history;
-            DateTime date;
 
             foreach (Revision revision in revisions)
             {
                 try
                 {
                     history = new History();
-                    date = (DateTime)revision.Fields["System.ChangedDate"].Value;
                     history.state = (string)revision.Fields["System.State"].Value;
                     history.id = backlogId;
-                    history.date = date;
+                    history.date = (DateTime)revision.Fields["System.ChangedDate"].Value;
                     history.work = (int)revision.Fields["Fendetra.VSTS.Scrum.WorkRemaining"].Value;
                     list.Add(history);
                 }
