@@ -9,7 +9,7 @@ namespace ScrumTools.Tests
     public class RebuilderSetupTests
     {
         private const string AgileKey = @"SOFTWARE\Fendetra\Agile Software Development with Scrum";
-        private const string Program = "004_RebuilderSetup/bin/Debug/net48/RebuilderSetup.exe";
+        private const string Program = "RebuilderSetup/bin/Debug/net48/RebuilderSetup.exe";
 
         public RebuilderSetupTests()
         {
