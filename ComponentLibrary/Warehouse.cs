@@ -12,8 +12,8 @@ namespace ComponentLibrary
     {
         #region private internals
         bool timedOut;
-        ControllerService service1 = new ControllerService();
-        RebuilderService service2 = new RebuilderService();
+        ControllerService controllerService = new ControllerService();
+        RebuilderService rebuilderService = new RebuilderService();
         #endregion
 
         #region constructor
@@ -23,14 +23,14 @@ namespace ComponentLibrary
         /// <param name="serverName"></param>
         public Warehouse(string serverName)
         {
-            string currentUrl1 = service2.Url;
-            string[] parts = currentUrl1.Split('/');
+            string rebuilderUrl = rebuilderService.Url;
+            string[] parts = rebuilderUrl.Split('/');
 
-            service1.UseDefaultCredentials = true;
-            service2.UseDefaultCredentials = true;
+            controllerService.UseDefaultCredentials = true;
+            rebuilderService.UseDefaultCredentials = true;
 
-            service1.Url = service1.Url.Replace("tfshost.example", serverName);
-            service2.Url = currentUrl1.Replace(parts[2], serverName);
+            controllerService.Url = controllerService.Url.Replace("tfshost.example", serverName);
+            rebuilderService.Url = rebuilderUrl.Replace(parts[2], serverName);
         }
         #endregion
 
@@ -47,7 +47,7 @@ namespace ComponentLibrary
             registryProblem = false;
             try
             {
-                int rebuildResult = service2.Start();
+                int rebuildResult = rebuilderService.Start();
                 registryProblem = rebuildResult == 2;
                 return rebuildResult == 0;
             }
@@ -65,8 +65,8 @@ namespace ComponentLibrary
         /// </summary>
         public string AccessAccount
         {
-            get { return service2.GetAccessAccount(); }
-            set { service2.SetAccessAccount(value); }
+            get { return rebuilderService.GetAccessAccount(); }
+            set { rebuilderService.SetAccessAccount(value); }
         }
 
         /// <summary>
@@ -74,8 +74,8 @@ namespace ComponentLibrary
         /// </summary>
         public string ReaderAccount
         {
-            get { return service2.GetReaderAccount(); }
-            set { service2.SetReaderAccount(value); }
+            get { return rebuilderService.GetReaderAccount(); }
+            set { rebuilderService.SetReaderAccount(value); }
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace ComponentLibrary
         /// <returns></returns>
         public bool Update()
         {
-            return service1.Run();
+            return controllerService.Run();
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace ComponentLibrary
         /// </summary>
         public string UpdateStatus
         {
-            get { return service1.GetWarehouseStatus().ToString(); }
+            get { return controllerService.GetWarehouseStatus().ToString(); }
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace ComponentLibrary
         /// </summary>
         public bool Updating
         {
-            get { return service1.GetWarehouseStatus() != WarehouseStatus.Idle; }
+            get { return controllerService.GetWarehouseStatus() != WarehouseStatus.Idle; }
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace ComponentLibrary
         /// </summary>
         public bool RebuiltOk
         {
-            get { return service2.GetStatus() == "Successful rebuild"; }
+            get { return rebuilderService.GetStatus() == "Successful rebuild"; }
         }
         #endregion
 
@@ -137,7 +137,7 @@ namespace ComponentLibrary
         {
             try
             {
-                return service2.GetStatus();
+                return rebuilderService.GetStatus();
             }
             catch (Exception e)
             {

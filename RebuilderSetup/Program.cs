@@ -13,9 +13,9 @@ namespace RebuilderSetup
         {
             try
             {
-                bool isMSBuildInstalled = args.Length == 0 || args[0] != "/U";
+                bool install = args.Length == 0 || args[0] != "/U";
                 RegistryKey agileKey = GetAgileKey();
-                if (isMSBuildInstalled)
+                if (install)
                 {
                     RegistryKey key = agileKey.CreateSubKey("RebuilderService");
                     key.SetValue("AccessAccount", GetAccountName());
