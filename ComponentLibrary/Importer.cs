@@ -206,7 +206,7 @@ namespace ComponentLibrary
         private void AddSprints(XPathNodeIterator nodes)
         {
             WorkItemTypeCollection wits = project.WorkItemTypes;
-            string temp = "";
+            string title = "";
             while (nodes.MoveNext())
             {
                 try
@@ -214,14 +214,14 @@ namespace ComponentLibrary
                     // read the xml node
                     XPathNavigator thisNode = nodes.Current;
                     WorkItem workItem = new WorkItem(wits[SPRINT]);
-                    temp = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
-                    workItem.Title = temp;
+                    title = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
+                    workItem.Title = title;
                     workItem.Fields["System.Description"].Value = Utility.AttributeToString(thisNode, "desc", "");
                     workItem.Fields["Fendetra.VSTS.Scrum.SprintNumber"].Value = ++counts[0];
                     SetIntIfPresent(workItem.Fields["Fendetra.VSTS.Scrum.Capacity"], thisNode, "capacity");
                     SetDateIfPresent(workItem.Fields["Fendetra.VSTS.Scrum.SprintStart"], thisNode, "start");
                     SetDateIfPresent(workItem.Fields["Fendetra.VSTS.Scrum.SprintEnd"], thisNode, "end");
-                    SaveWorkItem(workItem, "Adding Sprint: " + temp);
+                    SaveWorkItem(workItem, "Adding Sprint: " + title);
                     RaiseProgressEvent();
                     // add the sprint backlogs for this sprint
                     RecordSprintBacklogs(thisNode, counts[0]);
@@ -230,7 +230,7 @@ namespace ComponentLibrary
                 }
                 catch
                 {
-                    AddPopulationError("Failed to add Sprint '" + temp + "'");
+                    AddPopulationError("Failed to add Sprint '" + title + "'");
                 }
             }
         }
@@ -435,30 +435,30 @@ namespace ComponentLibrary
         private void AddProductBacklogs(XPathNodeIterator nodes)
         {
             WorkItemTypeCollection wits = project.WorkItemTypes;
-            string temp = "";
+            string title = "";
             while (nodes.MoveNext())
             {
                 try
                 {
                     XPathNavigator thisNode = nodes.Current;
                     WorkItem item = new WorkItem(wits[PRODUCTBACKLOG]);
-                    temp = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
+                    title = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
                     item.Fields["System.Description"].Value = Utility.AttributeToString(thisNode, "desc", "");
                     SetStringIfPresent(item.Fields["Fendetra.VSTS.Scrum.Team"], thisNode, "team", teamMap);
                     SetIntIfPresent(item.Fields["Fendetra.VSTS.Scrum.SprintNumber"], thisNode, "sprint");
                     SetIntIfPresent(item.Fields["Fendetra.VSTS.Scrum.RelativeValue"], thisNode, "value");
-                    AddHistory(item, thisNode, temp);
+                    AddHistory(item, thisNode, title);
                     AddLinks(item, thisNode, linksHash);
                     AddChangesets(item, thisNode);
                     SetIntIfPresent(item.Fields["Fendetra.VSTS.Scrum.EstimatedEffort"], thisNode, "effort");
-                    item.Title = temp;
-                    SaveWorkItem(item, "Adding Product Backlog: " + temp);
+                    item.Title = title;
+                    SaveWorkItem(item, "Adding Product Backlog: " + title);
                     counts[2]++;
                     RaiseProgressEvent();
                 }
                 catch
                 {
-                    AddPopulationError("Failed to add Product Backlog '" + temp + "'");
+                    AddPopulationError("Failed to add Product Backlog '" + title + "'");
                 }
             }
         }
@@ -516,27 +516,27 @@ namespace ComponentLibrary
         {
             WorkItemTypeCollection wits = project.WorkItemTypes;
             XPathNodeIterator nodes = sprintNode.Select("sprintRetrospective");
-            string temp = "";
+            string title = "";
             while (nodes.MoveNext())
             {
                 try
                 {
                     XPathNavigator thisNode = nodes.Current;
                     WorkItem retro = new WorkItem(wits[SPRINTRETRO]);
-                    temp = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
-                    retro.Title = temp;
+                    title = GetTitle(Utility.AttributeToString(thisNode, "name", "Unnamed"));
+                    retro.Title = title;
                     retro.Fields["System.Description"].Value = Utility.AttributeToString(thisNode, "desc", "");
                     retro.Fields["Fendetra.VSTS.Scrum.RetrospectiveType"].Value = Utility.AttributeToString(thisNode, "type", "");
                     retro.Fields["Fendetra.VSTS.Scrum.SprintNumber"].Value = counts[0];
                     SetStringIfPresent(retro.Fields["Fendetra.VSTS.Scrum.Team"], thisNode, "team", teamMap);
                     SetStringIfPresent(retro.Fields["System.AssignedTo"], thisNode, "user", userMap);
-                    SaveWorkItem(retro, "Adding Sprint Retrospective: " + temp);
+                    SaveWorkItem(retro, "Adding Sprint Retrospective: " + title);
                     counts[4]++;
                     RaiseProgressEvent();
                 }
                 catch
                 {
-                    AddPopulationError("Failed to add Sprint Retrospective '" + temp + "'");
+                    AddPopulationError("Failed to add Sprint Retrospective '" + title + "'");
                 }
             }
         }

@@ -152,8 +152,8 @@ namespace ComponentLibrary
             // from: "\Area\boy\girl\kid\Boy\ADuLT"
             NodeInfo result;
 
-            string e = Constants.BackSlash + projectName + Constants.BackSlash + nodeType.ToString();
-            string uriPath = e + structuredElementPath;
+            string structureRoot = Constants.BackSlash + projectName + Constants.BackSlash + nodeType.ToString();
+            string uriPath = structureRoot + structuredElementPath;
 
             try
             {
@@ -171,20 +171,20 @@ namespace ComponentLibrary
                 }
             }
             
-            int rsp = structuredElementPath.LastIndexOf('\\');
-            string nodeName = structuredElementPath.Substring(rsp + 1);
+            int lastSlash = structuredElementPath.LastIndexOf('\\');
+            string nodeName = structuredElementPath.Substring(lastSlash + 1);
             // ParentNodePath = \project name\iteration\nLevelParent
             string parentNodePath;
-            if (rsp == 0)
+            if (lastSlash == 0)
             {
                 parentNodePath = string.Empty;
             }
             else
             {
-                parentNodePath = structuredElementPath.Substring(0, rsp);
+                parentNodePath = structuredElementPath.Substring(0, lastSlash);
             }
 
-            string parentUriPath = e + parentNodePath;
+            string parentUriPath = structureRoot + parentNodePath;
             NodeInfo oParentNode = null;
             try
             {

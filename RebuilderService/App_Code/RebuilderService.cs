@@ -88,17 +88,17 @@ public class RebuilderService : System.Web.Services.WebService {
     
     private EventLog OpenLog()
     {
-        EventLog log1 = new EventLog();
+        EventLog log = new EventLog();
             
         if (!EventLog.SourceExists("RebuilderSource"))
         {
             EventLog.CreateEventSource("RebuilderSource", "RebuilderLog");
         }
         
-        log1.Source = "RebuilderSource";
-        log1.Log = "RebuilderLog";
+        log.Source = "RebuilderSource";
+        log.Log = "RebuilderLog";
       
-        return log1;
+        return log;
     }
 
     /// <summary>
@@ -185,20 +185,20 @@ public class RebuilderService : System.Web.Services.WebService {
         pro.BeginOutputReadLine();
         pro.BeginErrorReadLine();
 
-        StreamWriter sr = pro.StandardInput;
-        sr.AutoFlush = true;
+        StreamWriter input = pro.StandardInput;
+        input.AutoFlush = true;
 
-        sr.WriteLine("c:");
+        input.WriteLine("c:");
 
         //This is so it works on both 32 and 64 bit machines
         string programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).TrimEnd(backSlash);
 
-        sr.WriteLine("cd \"" + programFilesPath + "\\Microsoft Visual Studio 2005 Team Foundation Server\\Tools\"");
+        input.WriteLine("cd \"" + programFilesPath + "\\Microsoft Visual Studio 2005 Team Foundation Server\\Tools\"");
         
-        sr.WriteLine("Setupwarehouse -v -s " + machinename + " -d TfsWarehouse -c Warehouseschema.xml -a \"" + access + "\" -ra \"" + reader + "\" -rebuild -mturl http://" + machinename + ":8080");
+        input.WriteLine("Setupwarehouse -v -s " + machinename + " -d TfsWarehouse -c Warehouseschema.xml -a \"" + access + "\" -ra \"" + reader + "\" -rebuild -mturl http://" + machinename + ":8080");
        
-        sr.WriteLine("exit");
-        sr.Close();
+        input.WriteLine("exit");
+        input.Close();
 
         return pro;
     }
@@ -254,7 +254,7 @@ public class RebuilderService : System.Web.Services.WebService {
 
     private void ReceiveOutput(Object sender, DataReceivedEventArgs e)
     {
-        if ((object)e.Data != null) 
+        if (e.Data != null) 
         {
             WaitingToBlock = e.Data.Contains("Waiting to block");
 
