@@ -401,16 +401,13 @@ namespace ComponentLibrary
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(exportedWIT.NameTable);
             nsmgr.AddNamespace("witd", "http://schemas.microsoft.com/VisualStudio/2005/workitemtracking/typedef");
-            XmlNodeList nodes = exportedWIT.SelectNodes(xPathQuery, nsmgr);
-
-            return nodes;
+            return exportedWIT.SelectNodes(xPathQuery, nsmgr);
         }
 
         private XmlDocument RetrieveExportedWIT(string wit)
         {
             WorkItemType workItemType = wis.Projects[project.Name].WorkItemTypes[wit];
-            XmlDocument dom = workItemType.Export(true);
-            return dom;
+            return workItemType.Export(true);
         }
 
         private void WorkItemTypesImportHandler(object sender, ImportEventArgs e)

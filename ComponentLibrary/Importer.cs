@@ -642,8 +642,8 @@ namespace ComponentLibrary
         {
             if (nullableDate != null)
             {
-                DateTime? date = ((DateTime)nullableDate).AddDays(daysToShift);
-                return ((DateTime)date).ToUniversalTime().ToString(Resources.DateFormatyyyyMMdd_HHmmss + " ");
+                DateTime date = ((DateTime)nullableDate).AddDays(daysToShift);
+                return date.ToUniversalTime().ToString(Resources.DateFormatyyyyMMdd_HHmmss + " ");
             }
             else
             {
@@ -663,8 +663,7 @@ namespace ComponentLibrary
         {
             int IComparer.Compare(Object x, Object y)
             {
-                DictionaryEntry xx = (DictionaryEntry)x;
-                int xv = (int)xx.Value;
+                int xv = (int)((DictionaryEntry)x).Value;
                 int yv = (int)((DictionaryEntry)y).Value;
                 if (xv < yv)
                 {

@@ -104,7 +104,6 @@ namespace ComponentLibrary
         {
             get
             {
-                WorkItemStore wis = Wis;
                 string queryString = "Select ID from WorkItems where [System.TeamProject] = '" + Quote( project.Name ) + "'";
                 int count = wis.QueryCount( queryString );
                 return count == 0;
@@ -229,7 +228,7 @@ namespace ComponentLibrary
 
         private List<string> GetUsers()
         {
-            WorkItem wi = new WorkItem( project.WorkItemTypes[2] );
+            WorkItem wi = new WorkItem( project.WorkItemTypes[ SPRINTRETRO ] );
             Field field = wi.Fields[ "System.AssignedTo" ];
 
             users = new List<string>();
@@ -323,7 +322,7 @@ namespace ComponentLibrary
 
         public bool IsVersionTwoProject()
         {
-            WorkItemType wit = project.WorkItemTypes[ 0 ];
+            WorkItemType wit = project.WorkItemTypes[ PRODUCTBACKLOG ];
             FieldDefinition fd = wit.FieldDefinitions[ "System.State" ];
             return fd.AllowedValues.Contains( "Decomposed" );
         }

@@ -66,7 +66,7 @@ namespace ComponentLibrary
             {
                 TabPage tp = this.TabPages[i];
                 Rectangle tabRect = this.GetTabRect(i);
-                RectangleF tabTextArea = (RectangleF)tabRect;
+                RectangleF tabTextArea = tabRect;
 
                 using (SolidBrush sbBrush = new SolidBrush(tp.Enabled ? this.Parent.BackColor : tp.BackColor))
                 {
