@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J19: the WinForms controls and file dialogs of the library, under Xvfb.</summary>
+    /// <summary>The WinForms controls and file dialogs of the library, under Xvfb.</summary>
     public class ControlsTests
     {
         private static bool Type(NumericTextBox box, Keys key, char c)

@@ -103,7 +103,7 @@ namespace ScrumTools.Tests
         }
     }
 
-    /// <summary>J13-J17: export and import, with the SQL Server stand-in fixing the WIT database.</summary>
+    /// <summary>Export and import, with the SQL Server stand-in fixing the WIT database.</summary>
     public class ExportImportTests : IClassFixture<SourceProjects>
     {
         private readonly SourceProjects source;

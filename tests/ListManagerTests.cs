@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J20: the ListEditingBox as a user drives it, on a form under Xvfb.</summary>
+    /// <summary>The ListEditingBox as a user drives it, on a form under Xvfb.</summary>
     public class ListEditingBoxTests
     {
         private readonly ListEditingBox box = new ListEditingBox();
@@ -80,7 +80,7 @@ namespace ScrumTools.Tests
         }
     }
 
-    /// <summary>J21: global lists definitions through DataSourceProvider.</summary>
+    /// <summary>Global lists definitions through DataSourceProvider.</summary>
     public class DataSourceProviderTests
     {
         private const string TwoLists =

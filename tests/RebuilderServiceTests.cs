@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J1-J3: the RebuilderService as its host serves it, called over SOAP.</summary>
+    /// <summary>The RebuilderService as its host serves it, called over SOAP.</summary>
     public class RebuilderServiceTests
     {
         private readonly RebuilderService service = new RebuilderService { Url = Host.RebuilderUrl };

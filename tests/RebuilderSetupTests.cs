@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J4, J5: RebuilderSetup run as a program, with the host's report server stand-in and the WMI stand-in.</summary>
+    /// <summary>RebuilderSetup run as a program, with the host's report server stand-in and the WMI stand-in.</summary>
     public class RebuilderSetupTests
     {
         private const string AgileKey = @"SOFTWARE\Fendetra\Agile Software Development with Scrum";

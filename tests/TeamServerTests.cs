@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J6-J12: the library on the TFS stand-in server "localhost".</summary>
+    /// <summary>The library on the TFS stand-in server "localhost".</summary>
     public class TeamServerTests
     {
         private readonly TeamServer server = new TeamServer("localhost");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ScrumTools.Tests
 {
-    /// <summary>J18: Warehouse, through the hosted RebuilderService and the warehouse controller stand-in.</summary>
+    /// <summary>Warehouse, through the hosted RebuilderService and the warehouse controller stand-in.</summary>
     public class WarehouseTests
     {
         private readonly Warehouse warehouse = new Warehouse("localhost");
